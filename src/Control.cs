@@ -39,7 +39,7 @@ namespace LansaZo
         {
             HoeState state = ToolState.Hoe;
             HoeVariant variant = HoePieces.SelectedVariant(Player.m_localPlayer);
-            HoeOp op = variant != null ? variant.Spec.Op : HoeOp.Flatten;
+            HoeOp op = variant != null ? variant.Spec.Op : HoeOp.Level;
             if (HoeOps.HasEdge(op))
             {
                 // Обновляем выбор, чтобы описание сразу отражало новый режим.
@@ -50,7 +50,7 @@ namespace LansaZo
             else if (op == HoeOp.Raise)
             {
                 state.ActiveSlot = state.ActiveSlot == SizeSlot.RaiseRadius
-                    ? SizeSlot.RaiseVariation : SizeSlot.RaiseRadius;
+                    ? SizeSlot.RaiseStep : SizeSlot.RaiseRadius;
                 Say("Мотыга: колесо листает " + ToolTexts.SlotName(state.ActiveSlot));
             }
             else

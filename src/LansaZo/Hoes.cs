@@ -29,8 +29,8 @@ namespace LansaZo
             new Dictionary<string, HoeVariant>();
         static readonly Dictionary<GameObject, HoeVariant> ByPrefab =
             new Dictionary<GameObject, HoeVariant>();
-        static readonly Dictionary<TerrainOp.Settings, HoeVariant> BySettings =
-            new Dictionary<TerrainOp.Settings, HoeVariant>();
+        static readonly Dictionary<string, HoeVariant> BySettings =
+            new Dictionary<string, HoeVariant>();
         static readonly Dictionary<HoeOp, GameObject> Bases =
             new Dictionary<HoeOp, GameObject>();
         static readonly HashSet<string> VisualLogged = new HashSet<string>();
@@ -64,13 +64,19 @@ namespace LansaZo
         internal static bool TryGetSoft(TerrainOp.Settings settings, out float inner)
         {
             HoeVariant v;
-            if (settings != null && BySettings.TryGetValue(settings, out v) && v.SoftInner > 0f)
+            if (settings != null && BySettings.TryGetValue(SettingsKey(settings), out v) && v.SoftInner > 0f)
             {
                 inner = v.SoftInner;
                 return true;
             }
             inner = 0f;
             return false;
+        }
+
+        // Поставленная операция несёт копию настроек префаба: вариант узнаётся по их содержимому.
+        static string SettingsKey(TerrainOp.Settings s)
+        {
+            return s.m_level + "/" + s.m_levelRadius + "/" + s.m_smooth + "/" + s.m_paintType;
         }
 
         internal static HoeVariant SelectedVariant(Player player)
@@ -214,7 +220,7 @@ namespace LansaZo
 
             ByName[spec.Name] = variant;
             ByPrefab[obj] = variant;
-            BySettings[variant.Op.m_settings] = variant;
+            BySettings[SettingsKey(variant.Op.m_settings)] = variant;
             return variant;
         }
 
