@@ -76,7 +76,7 @@ namespace LansaZo.Tests
             World.Press(KeyCode.Mouse0);
             Assert.Equal("Мотыга: высота зафиксирована (2 м), L — сброс", World.LastMessage);
             World.Player.transform.position = new Vector3(30f, 0f, 4f);
-            Give("Stone", 50);
+            World.Give("Stone", 50);
             Host.Frames(1);
             Assert.Equal(Host.PlateauHeight, World.Ghost.transform.position.y);
             World.Press(KeyCode.L);
@@ -89,8 +89,6 @@ namespace LansaZo.Tests
             Host.Frames(1);
             Assert.False(ToolState.Hoe.HeightLocked);
         }
-
-        private static void Give(string prefab, int amount) => World.Give(prefab, amount);
 
         [Fact]
         public void SoftEdgeBlendsToUntouchedGroundAndSharpLevelsToTheEdge()
@@ -133,7 +131,7 @@ namespace LansaZo.Tests
             Assert.Equal("$msg_missingrequirement", World.LastMessage);
             Assert.Equal(0f, World.Ground(23f, -30f));
 
-            Give("Stone", 6);
+            World.Give("Stone", 6);
             World.Press(KeyCode.Mouse0);
             Assert.Equal(Host.PlateauHeight, World.Ground(23f, -30f));
             Assert.Equal(1, World.Player.GetInventory().CountItems("$item_stone"));
