@@ -57,12 +57,8 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<string, ConfigEntryBase> _entries = new Dictionary<string, ConfigEntryBase>();
 
-        public string ConfigFilePath { get; }
-
-        public ConfigFile(string configPath, bool saveOnInit)
-        {
-            ConfigFilePath = configPath;
-        }
+        // Kept in memory: the stand-in host writes no files.
+        public ConfigFile(string configPath, bool saveOnInit) { }
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 

@@ -238,7 +238,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name);
 
     public float GetGroundHeight(Vector3 p)
     {

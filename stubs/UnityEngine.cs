@@ -374,7 +374,6 @@ namespace UnityEngine
     {
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
         public static float Abs(float v) => Math.Abs(v);
         public static float Round(float v) => (float)Math.Round(v);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
@@ -382,7 +381,6 @@ namespace UnityEngine
         public static float Pow(float v, float p) => (float)Math.Pow(v, p);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     public static class Time
@@ -398,7 +396,7 @@ namespace UnityEngine
         public static bool isBatchMode;
     }
 
-    public enum KeyCode { None, Mouse0, Mouse1, LeftAlt, LeftShift, K, L }
+    public enum KeyCode { None, Mouse0, Mouse1, LeftAlt, K, L }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
