@@ -113,6 +113,9 @@ public static class Host
         GameObject go = Prefab(name, typeof(Piece), typeof(TerrainOp));
         go.GetComponent<Piece>().m_name = token;
         settings(go.GetComponent<TerrainOp>().m_settings);
+        GameObject circle = new GameObject("circle");
+        circle.transform.SetParent(go.transform, false);
+        circle.AddComponent<CircleProjector>().m_radius = go.GetComponent<TerrainOp>().GetRadius();
         return go;
     }
 

@@ -27,7 +27,7 @@ namespace LansaZo.Tests
         {
             World.At(-60f, -40f);
             World.Equip("ElralixHoe");
-            World.Selected(3);
+            Assert.Equal(1f, World.Selected(3).GetComponentsInChildren<CircleProjector>(true).Single().m_radius);
             ZInput.Press(KeyCode.LeftAlt);
             ZInput.Scroll(1f);
             Assert.Equal(0f, ZInput.GetMouseScrollWheel());
