@@ -34,6 +34,7 @@ namespace LansaZo.Tests
             Host.Frames(1);
             Assert.Equal("Мотыга: ширина мощения 4 м (2/3), камней: 3 + насыпь по объёму", World.LastMessage);
             Assert.Equal("ElralixHoe_Pave_400_soft", World.Player.GetSelectedPiece().name);
+            Assert.Equal(2f, World.Player.GetSelectedPiece().GetComponentsInChildren<CircleProjector>(true).Single().m_radius);
 
             // Открытая панель игры: колесо её.
             InventoryGui.Shown = true;
