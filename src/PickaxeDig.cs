@@ -22,7 +22,7 @@ namespace LansaZo
         internal static void Apply(ItemDrop? pickaxe)
         {
             _current = null;
-            if (pickaxe == null || ToolConfig.WideDigRadius.Value < 0.5f)
+            if (pickaxe == null || ToolConfig.WideDigRadius.Value <= 0f)
             {
                 return;
             }

@@ -68,6 +68,10 @@ namespace LansaZo.Tests
             World.Press(KeyCode.Mouse0);
             Assert.True(World.Ground(83.5f, -40f) < -0.3f);
             Assert.Contains(ObjectDB.instance.m_terrainOps, op => op.name == PickaxeTerrain.DigName(3f));
+            ToolConfig.WideDigRadius.Value = 0.4f;
+            Host.Frames(1);
+            Assert.Contains(ObjectDB.instance.m_terrainOps, op => op.name == PickaxeTerrain.DigName(0.4f));
+            ToolConfig.WideDigRadius.Value = 3f;
 
             World.Press(KeyCode.K);
             Assert.Equal("Кирка: режим — без копки", World.LastMessage);
