@@ -91,7 +91,7 @@ namespace LansaZo
                 List<float> built = data != null ? data.m_baseHeights : null;
                 int center = z * verts + x;
                 if (built != null && built.Count == verts * verts)
-                    maxHeight = built[center] + my + 8f;
+                    maxHeight = built[center] + my + SoftLevel.MaxDelta;
                 return true;
             }
             return false;

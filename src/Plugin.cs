@@ -199,8 +199,7 @@ namespace LansaZo
                 "Разрешить бережный режим: удары не повреждают постройки игроков и саженцы. false — режим недоступен.");
             Forester = Server(cfg, "Axe", "Forester", true,
                 "«Лесник»: при наличии семени того же дерева в инвентаре на месте срубленного сажается саженец, семя тратится. Сажает только при корчевании (иначе пень не даст саженцу вырасти) и если место годится по ванильным условиям роста. Баланс: лес не вырубается насовсем, но каждый саженец стоит семени. Без таблицы ForesterTrees ничего не сажает.");
-            ForesterTrees = Server(cfg, "Axe", "ForesterTrees",
-                "Beech1=Beech_Sapling:BeechSeeds,Birch1=Birch_Sapling:BirchSeeds,Birch2=Birch_Sapling:BirchSeeds,Oak1=Oak_Sapling:Acorn,FirTree=FirTree_Sapling:FirCone,FirTree_big=FirTree_big_Sapling:FirConeFrost,Pinetree_01=PineTree_Sapling:PineCone",
+            ForesterTrees = Server(cfg, "Axe", "ForesterTrees", ForestryTable.DefaultText,
                 "Таблица «Лесника»: Дерево=Саженец:Семя через запятую (имена префабов). По умолчанию — ванильные пары l-1.0.21; деревьев без ванильного саженца (болотное, побеги Иггдрасиля, деревья Пепельных земель, снежные ели и сосны, осенние берёзы) в таблице нет. Пусто — «Лесник» ничего не сажает.");
             AxePickupRange = Server(cfg, "Axe", "PickupRange", 6f,
                 "С какого расстояния топор подбирает добычу, м (0 — стандартный подбор). Прибавки к древесине нет.", Range(0f, 20f));

@@ -37,12 +37,9 @@ namespace LansaZo
         private static void OnVanillaPrefabs()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= OnVanillaPrefabs;
-            _hoe = Make("ElralixHoe", "Hoe", "Мотыга Ивальди",
-                "Мотыга, выкованная для больших строек: ровняет землю широким кругом и запоминает высоту. Не добывает больше, но экономит часы работы.");
-            _pickaxe = Make("ElralixPickaxe", "PickaxeBlackMetal", "Кирка Синдри",
-                "Кирка, которая берёт жилу целиком: один удар скалывает всё вокруг точки попадания, тяжёлый удар — ещё шире. Добычи с жилы столько же, сколько у обычной кирки.");
-            _axe = Make("ElralixAxe", "AxeBlackMetal", "Топор Вёлунда",
-                "Топор, который валит лес без остатка: разделывает брёвна разом, роняет деревья от дровосека и умеет корчевать пни. Древесины даёт столько же, сколько обычный.");
+            _hoe = Make("ElralixHoe", "Hoe", HoeItem.DisplayName, HoeItem.Description);
+            _pickaxe = Make("ElralixPickaxe", "PickaxeBlackMetal", PickaxeItem.DisplayName, PickaxeItem.Description);
+            _axe = Make("ElralixAxe", "AxeBlackMetal", AxeItem.DisplayName, AxeItem.Description);
             _hoeGo = _hoe != null ? _hoe.gameObject : null;
             _pickaxeGo = _pickaxe != null ? _pickaxe.gameObject : null;
             _axeGo = _axe != null ? _axe.gameObject : null;
@@ -168,9 +165,9 @@ namespace LansaZo
             }
             // Последняя попытка — по отображаемому имени.
             string n = item.m_shared.m_name;
-            if (n == "Мотыга Ивальди") return ToolKind.Hoe;
-            if (n == "Кирка Синдри") return ToolKind.Pickaxe;
-            return n == "Топор Вёлунда" ? ToolKind.Axe : ToolKind.None;
+            if (n == HoeItem.DisplayName) return ToolKind.Hoe;
+            if (n == PickaxeItem.DisplayName) return ToolKind.Pickaxe;
+            return n == AxeItem.DisplayName ? ToolKind.Axe : ToolKind.None;
         }
     }
 
