@@ -69,7 +69,7 @@ namespace LansaZo
             int half = hm.m_width / 2;
             _cx = hmPos.x + (x - half) * _scale;
             _cz = hmPos.z + (z - half) * _scale;
-            return HoeVolume.Raise(point.y, v.LevelInner / _scale, v.LevelOuter / _scale, 1f * _scale, _scale * _scale, Sampler);
+            return HoeVolume.Raise(point.y, v.LevelInner / _scale, v.LevelOuter / _scale, _scale, _scale * _scale, Sampler);
         }
 
         /// Высота вершины со смещением (dx, dz) от центра и предел подъёма над исходной высотой.

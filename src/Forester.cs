@@ -68,11 +68,10 @@ namespace LansaZo
             if ((position - player.transform.position).sqrMagnitude > MaxTreeDistance * MaxTreeDistance) return;
             if (!ToolConfig.Forestry().TryGet(treePrefab, out ForestryEntry entry)) return;
 
-            bool valid = true;
             GameObject sapling = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(entry.Sapling) : null;
-            GameObject seedPrefab = valid && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(entry.Seed) : null;
+            GameObject seedPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(entry.Seed) : null;
             ItemDrop seedComp = seedPrefab != null ? seedPrefab.GetComponent<ItemDrop>() : null;
-            valid = valid && sapling != null && sapling.GetComponent<Piece>() != null
+            bool valid = sapling != null && sapling.GetComponent<Piece>() != null
                 && sapling.GetComponent<Plant>() != null && seedComp != null;
             int have = valid ? player.GetInventory().CountItems(seedComp.m_itemData.m_shared.m_name) : 0;
 

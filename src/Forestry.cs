@@ -58,8 +58,7 @@ namespace LansaZo.Core
             List<string> errors = new List<string>();
             if (!string.IsNullOrWhiteSpace(text))
             {
-                string[] rulesText = text.Split(',');
-                foreach (string chunk in rulesText)
+                foreach (string chunk in text.Split(','))
                 {
                     string rule = chunk.Trim();
                     if (rule.Length == 0)

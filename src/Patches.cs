@@ -43,7 +43,7 @@ namespace LansaZo
                 float height = (center - __instance.transform.position).y;
 
                 SoftLevel.Apply(Width(__instance) + 1, cx, cz, height, inner / scale,
-                    modifier.m_levelRadius / scale, 1f * scale, hmap.GetHeight,
+                    modifier.m_levelRadius / scale, scale, hmap.GetHeight,
                     LevelDelta(__instance), SmoothDelta(__instance), Modified(__instance));
 
                 modifier.m_level = false;
@@ -144,7 +144,7 @@ namespace LansaZo
 
             ToolState.Hoe.LockHeight(pos.y);
             HoeControl.Say("Мотыга: высота зафиксирована (" + ToolTexts.Meters(Mathf.Round(pos.y * 10f) / 10f) +
-                "), " + ToolConfig.ResetKey.Value.ToString() + " — сброс");
+                "), " + ToolConfig.ResetKey.Value + " — сброс");
         }
     }
 
